@@ -808,12 +808,21 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
                 request.AddHeader("password", eInvSession.eInvApiSetting.AspPassword);
                 request.AddHeader("Content-Type", "application/json; charset=utf-8");
                 request.RequestFormat = DataFormat.Json;
+                request.AddQueryParameter("UpiId", UpiId);
+                request.AddQueryParameter("PayeeName", PayeeName);
+                request.AddQueryParameter("BankAc", BankAc);
+                request.AddQueryParameter("Ifsc", Ifsc);
+                request.AddQueryParameter("InvNo", InvNo);
+                request.AddQueryParameter("InvDt", InvDt);
+                request.AddQueryParameter("InvAmt", InvAmt.ToString(CultureInfo.InvariantCulture));
+                request.AddQueryParameter("QrCodeSize", QrCodeSize.ToString());
 
-                // The response bytes must be image data. A text or error body makes the Bitmap
-                // constructor throw, and the catch reports that as a failure.
+                // The response bytes must be image data. A text or error body makes Image.FromStream
+                // throw (Mono's Bitmap(Stream) constructor does not always), and the catch reports that
+                // as a failure. The image is copied into a new Bitmap, which outlives the stream.
                 using (var stream = new MemoryStream(client.DownloadData(request)))
                 {
-                    retRespQr.RespObj = new Bitmap(stream);
+                    retRespQr.RespObj = new Bitmap(Image.FromStream(stream));
                 }
 
                 retRespQr.IsSuccess = true;
