@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
@@ -16,7 +15,10 @@ namespace BelteRio.API.Tests
     /// </summary>
     public static class Portal
     {
-        private static readonly PortalStub Stub = new PortalStub().Start();
+        static Portal()
+        {
+            new PortalStub().Start();
+        }
 
         public static async Task<eInvoiceSession> SignedInAsync()
         {

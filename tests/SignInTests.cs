@@ -56,6 +56,7 @@ namespace BelteRio.API.Tests
             TxnRespWithObj<eInvoiceSession> noSession = await eInvoiceAPI.GetAuthTokenAsync(null);
             Assert.False(noSession.IsSuccess);
             Assert.Contains("Not Valid", noSession.TxnOutcome);
+            Assert.Contains("Not Valid", (await eInvoiceAPI.GetEInvDetailsAsync(null, "irn")).TxnOutcome);
 
             eInvoiceSession session = new eInvoiceSession(true, false);
             session.eInvApiLoginDetails.Password = "stubuser-pass";
