@@ -1,7 +1,7 @@
 // Stand-in for the GSP and the e-invoice portal (IRP), for the tests and the example only. It is not the
 // portal: it keeps its users, invoices and e-way bills in memory, signs with its own key (PortalStub.pfx, whose
-// certificate ships as src/einv_sandbox.cer) and listens on 127.0.0.1 only, on the port of
-// PortalStubSettings.json or of its first argument.
+// certificate ships as src/einv_sandbox.cer), reads its files from beside the library, and listens on 127.0.0.1
+// only, on the port of PortalStubSettings.json or of its first argument.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -40,8 +40,8 @@ namespace BelteRio.Stubs
         }
 
         private const string TimeFormat = "yyyy-MM-dd HH:mm:ss";
-        private readonly JObject settings = JObject.Parse(File.ReadAllText(FilePath("PortalStubSettings.json")));
-        private readonly X509Certificate2 cert = new X509Certificate2(FilePath("PortalStub.pfx"), "", X509KeyStorageFlags.Exportable);
+        private readonly JObject settings = JObject.Parse(File.ReadAllText(Shared.LibraryFilePath("PortalStubSettings.json")));
+        private readonly X509Certificate2 cert = new X509Certificate2(Shared.LibraryFilePath("PortalStub.pfx"), "", X509KeyStorageFlags.Exportable);
         private readonly Dictionary<string, Caller> callers = new Dictionary<string, Caller>();
         private readonly Dictionary<string, StoredInv> invoices = new Dictionary<string, StoredInv>();
         private Dictionary<string, JObject> taxpayers = LoadTaxpayers();
@@ -76,14 +76,9 @@ namespace BelteRio.Stubs
             return this;
         }
 
-        private static string FilePath(string name)
-        {
-            return Path.Combine(Path.GetDirectoryName(new Uri(typeof(PortalStub).Assembly.CodeBase).LocalPath), name);
-        }
-
         private static Dictionary<string, JObject> LoadTaxpayers()
         {
-            return JArray.Parse(File.ReadAllText(FilePath("Taxpayers.json"))).Cast<JObject>().ToDictionary(t => (string)t["Gstin"]);
+            return JArray.Parse(File.ReadAllText(Shared.LibraryFilePath("Taxpayers.json"))).Cast<JObject>().ToDictionary(t => (string)t["Gstin"]);
         }
 
         private void Answer(HttpListenerContext ctx)
