@@ -106,10 +106,12 @@ namespace BelteRio.API
                 }
                 catch (Exception e)
                 {
+                    LogArgs.OutcomeMsg = e.Message + " - Error While Deserializing Responce";
+                    eInvSession.LogAPITxn(LogArgs);
                     return new TxnRespWithObj<eInvoiceSession>()
                     {
-                        IsSuccess = isSuccess,
-                        TxnOutcome = e.Message + " - Error While Deserializing Responce",
+                        IsSuccess = false,
+                        TxnOutcome = LogArgs.OutcomeMsg,
                         RespObj = eInvSession,
                     };
                 }
@@ -125,15 +127,16 @@ namespace BelteRio.API
                         {
                             LogArgs.OutcomeMsg = "Validity of previous Auth Token is not expired. It will expire on :" + eInvSession.eInvApiLoginDetails.E_InvoiceTokenExp.ToString();
                         }
+                        // The Sek comes back encrypted with the AppKey sent in this request. It is
+                        // decrypted first and replaced together with the AuthToken, so later calls
+                        // always pair the token with the key issued alongside it.
+                        string Sek = TPCrypto.AesDecryptBase64(RespDataObj.Data.Sek, eInvSession.eInvApiLoginDetails.AppKey);
                         // The expiry must match "yyyy-MM-dd HH:mm:ss" exactly, for example
                         // "2030-01-31 18:05:00". Any other shape throws, and the catch below turns
                         // that into a failed result.
                         eInvSession.eInvApiLoginDetails.E_InvoiceTokenExp = DateTime.ParseExact(RespDataObj.Data.TokenExpiry, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                         eInvSession.eInvApiLoginDetails.AuthToken = RespDataObj.Data.AuthToken;
-                        // The Sek comes back encrypted with the AppKey sent in this request. It is
-                        // replaced together with the AuthToken, so later calls always pair the
-                        // token with the key issued alongside it.
-                        eInvSession.eInvApiLoginDetails.Sek = TPCrypto.AesDecryptBase64(RespDataObj.Data.Sek, eInvSession.eInvApiLoginDetails.AppKey);
+                        eInvSession.eInvApiLoginDetails.Sek = Sek;
                         eInvSession.eInvApiSetting.client_id = RespDataObj.Data.ClientId;
                         eInvSession.eInvApiLoginDetails.UserName = RespDataObj.Data.UserName;
 
@@ -148,8 +151,8 @@ namespace BelteRio.API
                     }
                     catch (Exception e)
                     {
-                        // A failure at any step here can leave the login details partly updated.
-                        // For example, the expiry may be new while the token is still the old one.
+                        // A failure before the token is stored leaves the token, its expiry and the
+                        // Sek as they were.
                         isSuccess = false;
                         LogArgs.OutcomeMsg = "Error while decrypting or decoding received data. " + e.Message;
                     }
@@ -161,7 +164,7 @@ namespace BelteRio.API
                     // produced by the response scan.
                     if (!string.IsNullOrEmpty(LogArgs.ErrCode) && (!LogArgs.ErrCode.Contains("GSP")))
                     {
-                        LogArgs.ErrorDetails = RespDataObj.ErrorDetails;
+                        LogArgs.ErrorDetails = RespDataObj?.ErrorDetails;
                     }
                 }
             }
@@ -349,8 +352,12 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
             writer.Options = options;
             writer.Format = BarcodeFormat.QR_CODE;
 
-            // The writer's output is copied into a new Bitmap before it is stored on the result.
-            retRespPlGenIRN.QrCodeImage = new Bitmap(writer.Write(retRespPlGenIRN.SignedQRCode));
+            // The writer's output is copied into a new Bitmap before it is stored on the result,
+            // and then released.
+            using (Bitmap written = writer.Write(retRespPlGenIRN.SignedQRCode))
+            {
+                retRespPlGenIRN.QrCodeImage = new Bitmap(written);
+            }
 
             return retRespPlGenIRN;
         }
@@ -385,9 +392,9 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
                     retTxnRespWithObj.TxnOutcome = retString;
 
                 }
-                catch
+                catch (Exception e)
                 {
-                    retTxnRespWithObj.TxnOutcome = "";
+                    retTxnRespWithObj.TxnOutcome = e.Message;
                     retTxnRespWithObj.IsSuccess = false;
                 }
 
@@ -819,10 +826,12 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
 
                 // The response bytes must be image data. A text or error body makes Image.FromStream
                 // throw (Mono's Bitmap(Stream) constructor does not always), and the catch reports that
-                // as a failure. The image is copied into a new Bitmap, which outlives the stream.
+                // as a failure. The image is copied into a new Bitmap, which outlives the stream and
+                // the image read from it.
                 using (var stream = new MemoryStream(client.DownloadData(request)))
+                using (var image = Image.FromStream(stream))
                 {
-                    retRespQr.RespObj = new Bitmap(Image.FromStream(stream));
+                    retRespQr.RespObj = new Bitmap(image);
                 }
 
                 retRespQr.IsSuccess = true;

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Net;
+using System.Text;
 using System.Threading.Tasks;
 
 using Newtonsoft.Json;
@@ -48,6 +50,19 @@ namespace BelteRio.API.Tests
             Assert.False(badGsp.IsSuccess);
             Assert.StartsWith("GSP401", badGsp.TxnOutcome);
             Assert.Equal("GSP401", badGsp.ErrorDetails[0].ErrorCode);
+
+            // A page that is not the portal's, in Html and not Json, is a failure, and it is logged.
+            HttpListener page = new HttpListener();
+            page.Prefixes.Add("http://127.0.0.1:8586/");
+            page.Start();
+            page.BeginGetContext(r => { HttpListenerResponse resp = page.EndGetContext(r).Response; resp.StatusCode = 404; resp.Close(Encoding.UTF8.GetBytes("<html>Not Found</html>"), false); }, null);
+            session.eInvApiSetting.AuthUrl = "http://127.0.0.1:8586/eivital";
+            int logLines = Portal.LogLines();
+            TxnRespWithObj<eInvoiceSession> notJson = await eInvoiceAPI.GetAuthTokenAsync(session);
+            Assert.False(notJson.IsSuccess);
+            Assert.Contains("Deserializing", notJson.TxnOutcome);
+            Assert.Equal(logLines + 1, Portal.LogLines());
+            page.Stop();
         }
 
         [Fact]
