@@ -192,18 +192,18 @@ namespace BelteRio.API
             TxnRespWithObj<RespPlGenIRN> retTxnRespWithObj = null;
 
             string action = "Invoice";
-            TxnRespWithObj<string> AuthTokenResponce = await BelteRio.SharedAPI.PostAPIAsync<ReqPlGenIRN>(eInvSession, action, InvGen, LogJsonFile);
-            retString = AuthTokenResponce.TxnOutcome;
+            TxnRespWithObj<string> TxnResp = await SharedAPI.PostAPIAsync<ReqPlGenIRN>(eInvSession, action, InvGen, LogJsonFile);
+            retString = TxnResp.TxnOutcome;
 
 
-            if (isSuccess = AuthTokenResponce.IsSuccess)
+            if (isSuccess = TxnResp.IsSuccess)
             {
 
                 retTxnRespWithObj = new TxnRespWithObj<RespPlGenIRN>();
                 try
                 {
                     RespIrnGenRespPl = new RespPlGenIRN();
-                    RespIrnGenRespPl = eInvoiceAPI.ParseIrnResp(AuthTokenResponce.RespObj, QrCodeSize);
+                    RespIrnGenRespPl = eInvoiceAPI.ParseIrnResp(TxnResp.RespObj, QrCodeSize);
 
                     retTxnRespWithObj.RespObj = RespIrnGenRespPl;
                     retTxnRespWithObj.IsSuccess = isSuccess;
@@ -216,7 +216,7 @@ namespace BelteRio.API
                     retTxnRespWithObj.IsSuccess = false;
                     // If the signed parts cannot be decoded, the plain response fields are still
                     // returned, with IsSuccess set to false.
-                    RespIrnGenRespPl = JsonConvert.DeserializeObject<RespPlGenIRN>(AuthTokenResponce.RespObj);
+                    RespIrnGenRespPl = JsonConvert.DeserializeObject<RespPlGenIRN>(TxnResp.RespObj);
                     retTxnRespWithObj.RespObj = RespIrnGenRespPl;
 
                 }
@@ -228,8 +228,8 @@ namespace BelteRio.API
                 retTxnRespWithObj.IsSuccess = false;
                 retTxnRespWithObj.TxnOutcome = retString;
                 retTxnRespWithObj.RespObj = RespIrnGenRespPl;
-                retTxnRespWithObj.ErrorDetails = AuthTokenResponce.ErrorDetails;
-                retTxnRespWithObj.InfoDetails = AuthTokenResponce.InfoDetails;
+                retTxnRespWithObj.ErrorDetails = TxnResp.ErrorDetails;
+                retTxnRespWithObj.InfoDetails = TxnResp.InfoDetails;
             }
 
             return retTxnRespWithObj;
@@ -246,30 +246,30 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
 
             string action = "Invoice";
             // Posts a JSON string the caller has already built. The body is not serialized again.
-            TxnRespWithObj<string> AuthTokenResponce = await BelteRio.SharedAPI.PostAPIAsync<string>(eInvSession, action, JsonPayload);
-            retString = AuthTokenResponce.TxnOutcome;
+            TxnRespWithObj<string> TxnResp = await SharedAPI.PostAPIAsync<string>(eInvSession, action, JsonPayload);
+            retString = TxnResp.TxnOutcome;
 
 
-            if (isSuccess = AuthTokenResponce.IsSuccess)
+            if (isSuccess = TxnResp.IsSuccess)
             {
                 retTxnRespWithObj = new TxnRespWithObj<RespPlGenIRN>();
                 try
                 {
-                    retTxnRespWithObj.RespObj = eInvoiceAPI.ParseIrnResp(AuthTokenResponce.RespObj, QrCodeSize);
+                    retTxnRespWithObj.RespObj = eInvoiceAPI.ParseIrnResp(TxnResp.RespObj, QrCodeSize);
                     retTxnRespWithObj.IsSuccess = isSuccess;
-                    retTxnRespWithObj.InfoDetails = AuthTokenResponce.InfoDetails;
-                    retTxnRespWithObj.ErrorDetails = AuthTokenResponce.ErrorDetails;
+                    retTxnRespWithObj.InfoDetails = TxnResp.InfoDetails;
+                    retTxnRespWithObj.ErrorDetails = TxnResp.ErrorDetails;
                     retTxnRespWithObj.TxnOutcome = retString;
                 }
                 catch (Exception e)
                 {
                     retTxnRespWithObj.TxnOutcome = "Error while parsing Irn Responce" + e.Message;
                     retTxnRespWithObj.IsSuccess = false;
-                    retTxnRespWithObj.InfoDetails = AuthTokenResponce.InfoDetails;
-                    retTxnRespWithObj.ErrorDetails = AuthTokenResponce.ErrorDetails;
+                    retTxnRespWithObj.InfoDetails = TxnResp.InfoDetails;
+                    retTxnRespWithObj.ErrorDetails = TxnResp.ErrorDetails;
                     // This fallback deserialization is not guarded. Malformed JSON here throws out
                     // of the method.
-                    retTxnRespWithObj.RespObj = JsonConvert.DeserializeObject<RespPlGenIRN>(AuthTokenResponce.RespObj);
+                    retTxnRespWithObj.RespObj = JsonConvert.DeserializeObject<RespPlGenIRN>(TxnResp.RespObj);
                 }
             }
             else
@@ -278,8 +278,8 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
                 retTxnRespWithObj.IsSuccess = false;
                 retTxnRespWithObj.TxnOutcome = retString;
                 retTxnRespWithObj.RespObj = new RespPlGenIRN();
-                retTxnRespWithObj.ErrorDetails = AuthTokenResponce.ErrorDetails;
-                retTxnRespWithObj.InfoDetails = AuthTokenResponce.InfoDetails;
+                retTxnRespWithObj.ErrorDetails = TxnResp.ErrorDetails;
+                retTxnRespWithObj.InfoDetails = TxnResp.InfoDetails;
             }
             return retTxnRespWithObj;
         }
@@ -376,16 +376,16 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
             // "Invoice" in GenIRNAsync.
             string action = "/Invoice/Cancel";
 
-            TxnRespWithObj<string> AuthTokenResponce = await BelteRio.SharedAPI.PostAPIAsync<ReqPlCancelIRN>(eInvSession, action, reqPlCancelIRN, LogJsonFile);
-            retString = AuthTokenResponce.TxnOutcome;
+            TxnRespWithObj<string> TxnResp = await SharedAPI.PostAPIAsync<ReqPlCancelIRN>(eInvSession, action, reqPlCancelIRN, LogJsonFile);
+            retString = TxnResp.TxnOutcome;
 
-            if (isSuccess = AuthTokenResponce.IsSuccess)
+            if (isSuccess = TxnResp.IsSuccess)
             {
 
                 retTxnRespWithObj = new TxnRespWithObj<RespPlCancelIRN>();
                 try
                 {
-                    RespIRNCancelRespPl = JsonConvert.DeserializeObject<RespPlCancelIRN>(AuthTokenResponce.RespObj);
+                    RespIRNCancelRespPl = JsonConvert.DeserializeObject<RespPlCancelIRN>(TxnResp.RespObj);
 
                     retTxnRespWithObj.RespObj = RespIRNCancelRespPl;
                     retTxnRespWithObj.IsSuccess = isSuccess;
@@ -626,17 +626,17 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
             string apiname = "ewayapi";
             // The caller supplies the action value, which is passed on to the shared helper
             // together with "ewayapi".
-            TxnRespWithObj<string> AuthTokenResponce = await BelteRio.SharedAPI.PostAPIWithActionAsync<ReqPlCancelEWB>(eInvSession, apiname, reqPlCancelEWB, action, LogJsonFile);
+            TxnRespWithObj<string> TxnResp = await SharedAPI.PostAPIWithActionAsync<ReqPlCancelEWB>(eInvSession, apiname, reqPlCancelEWB, action, LogJsonFile);
 
-            retString = AuthTokenResponce.TxnOutcome;
+            retString = TxnResp.TxnOutcome;
 
-            if (isSuccess = AuthTokenResponce.IsSuccess)
+            if (isSuccess = TxnResp.IsSuccess)
             {
                 retTxnRespWithObj = new TxnRespWithObj<RespPlCancelEWB>();
                 try
                 {
                     respnPlCancelEWB = new RespPlCancelEWB();
-                    respnPlCancelEWB = JsonConvert.DeserializeObject<RespPlCancelEWB>(AuthTokenResponce.RespObj);
+                    respnPlCancelEWB = JsonConvert.DeserializeObject<RespPlCancelEWB>(TxnResp.RespObj);
 
                     retTxnRespWithObj.RespObj = respnPlCancelEWB;
                     retTxnRespWithObj.IsSuccess = isSuccess;
@@ -657,8 +657,8 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
                 retTxnRespWithObj.IsSuccess = false;
                 retTxnRespWithObj.TxnOutcome = retString;
                 retTxnRespWithObj.RespObj = respnPlCancelEWB;
-                retTxnRespWithObj.ErrorDetails = AuthTokenResponce.ErrorDetails;
-                retTxnRespWithObj.InfoDetails = AuthTokenResponce.InfoDetails;
+                retTxnRespWithObj.ErrorDetails = TxnResp.ErrorDetails;
+                retTxnRespWithObj.InfoDetails = TxnResp.InfoDetails;
             }
 
             return retTxnRespWithObj;
