@@ -416,12 +416,12 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
         {
             bool isSuccess = false;
             string retString = "";
-            string username = "irn";
+            string apiname = "irn";
             RespPlGenIRN RespIrnGenRespPl = null;
             TxnRespWithObj<RespPlGenIRN> retTxnRespWithObj = null;
 
             // The IRN is appended to the path as given, without any escaping.
-            TxnRespWithObj<string> TxnResp = await SharedAPI.GetApiAsync(eInvSession, "/Invoice/irn/" + IRN, username);
+            TxnRespWithObj<string> TxnResp = await SharedAPI.GetApiAsync(eInvSession, "/Invoice/irn/" + IRN, apiname);
 
             retString = TxnResp.TxnOutcome;
 
@@ -467,13 +467,13 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
         {
             bool isSuccess = false;
             string retString = "";
-            string username = "GetGSTINDetails";
+            string apiname = "GetGSTINDetails";
             RespPlGetGSTIN respPlGetGSTIN = null;
 
             // The GSTIN is appended to the path as given.
             string apipath = "/Master/gstin/" + GSTIN;
             TxnRespWithObj<string> TxnResp = await SharedAPI.GetApiAsync(
-                eInvSession, apipath , username);
+                eInvSession, apipath, apiname);
 
             retString = TxnResp.TxnOutcome;
 
@@ -503,14 +503,14 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
         {
             bool isSuccess = false;
             string retString = "";
-            string username = "GetEWBByIRN";
+            string apiname = "GetEWBByIRN";
             RespGetEWBByIRN respPlGetEWB = null;
 
             // The IRN is placed in the path as given.
             string apipath = "/EwayBill/IRN/" + IRN_No;
 
             TxnRespWithObj<string> TxnResp = await SharedAPI.GetApiAsync(
-                eInvSession, apipath, username);
+                eInvSession, apipath, apiname);
 
             retString = TxnResp.TxnOutcome;
 
@@ -540,13 +540,13 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
         {
             bool isSuccess = false;
             string retString = "";
-            string username = "SyncGSTIN";
+            string apiname = "SyncGSTIN";
             RespPlGetGSTIN respPlSyncGSTIN = null;
 
             // This uses the same response type as GetGSTINDetailsAsync.
             string apipath = "/Master/syncgstin/" + GSTIN;
             TxnRespWithObj<string> TxnResp = await SharedAPI.GetApiAsync(
-                eInvSession, apipath, username);
+                eInvSession, apipath, apiname);
 
             retString = TxnResp.TxnOutcome;
 
@@ -736,7 +736,7 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
             string retString = "";
 
 
-            string username = "IRNByDocDetails";
+            string apiname = "IRNByDocDetails";
             TxnRespWithObj<RespPlGenIRN> retTxnRespWithObj = null;
             RespPlGenIRN RespIrnGenRespPl = null;
 
@@ -749,7 +749,7 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
 
             string apipath = "/Invoice/irnbydocdetails";
             TxnRespWithObj<string> TxnResp = await SharedAPI.GetApiAsync(
-                eInvSession, apipath, username, queryparams);
+                eInvSession, apipath, apiname, queryparams);
 
             retString = TxnResp.TxnOutcome;
 
