@@ -13,7 +13,6 @@ using RestSharp;
 using BelteRio;
 using ZXing;
 using ZXing.QrCode;
-using BelteRio.API;
 
 namespace BelteRio.API
 {
@@ -54,12 +53,11 @@ namespace BelteRio.API
             }
             else
             {
-                RestClient client;
-                client = new RestClient(eInvSession.eInvApiSetting.AuthUrl.ToLower() + "/auth");
+                RestClient client = new RestClient(eInvSession.eInvApiSetting.AuthUrl.ToLower() + "/auth");
 
                 // Any GSP name containing "sandbox", in any letter case, selects the sandbox
                 // public key. Every other name is treated as live.
-                bool IsLive = eInvSession.eInvApiSetting.GSPName.ToLower().Contains("sandbox") ? false : true;
+                bool IsLive = !eInvSession.eInvApiSetting.GSPName.ToLower().Contains("sandbox");
 
                 RestRequest request = new RestRequest(Method.POST);
                 eInvSession.AddApiHeaders(request, true);
@@ -202,7 +200,6 @@ namespace BelteRio.API
                 retTxnRespWithObj = new TxnRespWithObj<RespPlGenIRN>();
                 try
                 {
-                    RespIrnGenRespPl = new RespPlGenIRN();
                     RespIrnGenRespPl = eInvoiceAPI.ParseIrnResp(TxnResp.RespObj, QrCodeSize);
 
                     retTxnRespWithObj.RespObj = RespIrnGenRespPl;
@@ -430,7 +427,6 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
                 retTxnRespWithObj = new TxnRespWithObj<RespPlGenIRN>();
                 try
                 {
-                    RespIrnGenRespPl = new RespPlGenIRN();
                     RespIrnGenRespPl = eInvoiceAPI.ParseIrnResp(TxnResp.RespObj, QrCodeSize);
 
                     retTxnRespWithObj.RespObj = RespIrnGenRespPl;
@@ -635,7 +631,6 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
                 retTxnRespWithObj = new TxnRespWithObj<RespPlCancelEWB>();
                 try
                 {
-                    respnPlCancelEWB = new RespPlCancelEWB();
                     respnPlCancelEWB = JsonConvert.DeserializeObject<RespPlCancelEWB>(TxnResp.RespObj);
 
                     retTxnRespWithObj.RespObj = respnPlCancelEWB;
@@ -689,8 +684,6 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
             bool isSuccess = false;
             VerifyRespPl respStatus = null;
 
-            ReqPl dataToSend = new ReqPl();
-
             // This call goes straight to the GSP base URL, not through the shared post helper, so
             // it is not logged.
             var client = new RestClient(eInvoiceSession.GspApiBaseUrl + "/VerifySignedInvoice");
@@ -719,7 +712,6 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
             }
             catch (Exception e)
             {
-                string s = e.Message;
                 retRespObj = new TxnRespWithObj<VerifyRespPl>();
                 retRespObj.IsSuccess = isSuccess;
                 retRespObj.TxnOutcome = e.Message;
@@ -805,9 +797,8 @@ eInvoiceSession eInvSession, string JsonPayload, int QrCodeSize = 0)
             TxnRespWithObj<Bitmap> retRespQr = new TxnRespWithObj<Bitmap>();
             try
             {
-                RestClient client;
                 // Only version 1.0 of the endpoint is built into this path.
-                client = new RestClient(eInvoiceSession.GspApiBaseUrl + "/v1.0/" + APIName);
+                RestClient client = new RestClient(eInvoiceSession.GspApiBaseUrl + "/v1.0/" + APIName);
 
                 RestRequest request = new RestRequest(Method.GET);
                 request.AddHeader("Gstin", eInvSession.eInvApiLoginDetails.GSTIN);
